@@ -49,7 +49,7 @@ namespace SellaNor
 
         public static TimeZoneInfo Zone(string id)
         {
-            try { return TimeZoneInfo.FindSystemTimeZoneById(id); }
+            try { return TimeZoneConverter.TZConvert.GetTimeZoneInfo(id); }
             catch (Exception) { return null; }
         }
         public static DateTime At(DateTime utc, string tz)
