@@ -29,6 +29,7 @@ namespace SellaNor {
         private Point drag;
         private bool dragging;
         private int hoverRow = -1;
+        private ContextMenuStrip menu;
         public DateTime? FixedNow;            // 自己テスト用
 
         [DllImport("user32.dll")] static extern bool SetProcessDpiAwarenessContext(IntPtr v);
@@ -133,9 +134,9 @@ namespace SellaNor {
             tray.MouseClick += delegate(object o, MouseEventArgs e) {
                 if (e.Button == MouseButtons.Left) {
                     // While click-through is on the panel cannot receive mouse input, so the tray
-                    // icon is the only way back and it turns the mode off before toggling
-                    // visibility.
-                    if (Opt("through") == "1") SetThrough(false);          // 通し中は触れないので先に自分で戻す
+                    // icon is the only way back: it turns the mode off, and a visible panel stays
+                    // shown.
+                    if (Opt("through") == "1") { SetThrough(false); if (Visible) return; }   // 通し中は触れないので先に自分で戻す
                     Visible = !Visible; if (Visible) { Activate(); FitScreen(); }
                 } else Menu(Point.Empty).Show(Cursor.Position);
             };
@@ -196,17 +197,20 @@ namespace SellaNor {
             // 360 at scale 1.
             Size = new Size((int)(360 * Scale), Head + RowH * cities.Count + (int)(8 * Scale));
             // Clips the window to a rounded rectangle; it is rebuilt every time the size changes.
+            Region old = Region;
             Region = Round(new Rectangle(Point.Empty, Size), (int)(12 * Scale));
+            if (old != null) old.Dispose();
             Invalidate();
         }
 
         private static Region Round(Rectangle r, int rad) {
-            var p = new GraphicsPath();
-            p.AddArc(r.X, r.Y, rad * 2, rad * 2, 180, 90); p.AddArc(r.Right - rad * 2, r.Y, rad * 2, rad * 2, 270, 90);
-            p.AddArc(r.Right - rad * 2, r.Bottom - rad * 2, rad * 2, rad * 2, 0, 90);
-            p.AddArc(r.X, r.Bottom - rad * 2, rad * 2, rad * 2, 90, 90);
-            p.CloseFigure();
-            return new Region(p);
+            using (var p = new GraphicsPath()) {
+                p.AddArc(r.X, r.Y, rad * 2, rad * 2, 180, 90); p.AddArc(r.Right - rad * 2, r.Y, rad * 2, rad * 2, 270, 90);
+                p.AddArc(r.Right - rad * 2, r.Bottom - rad * 2, rad * 2, rad * 2, 0, 90);
+                p.AddArc(r.X, r.Bottom - rad * 2, rad * 2, rad * 2, 90, 90);
+                p.CloseFigure();
+                return new Region(p);
+            }
         }
 
         private void FitScreen() {
@@ -264,7 +268,13 @@ namespace SellaNor {
         }
 
         private ContextMenuStrip Menu(Point at) {
-            var m = new ContextMenuStrip();
+            // The menu before this one is released with its submenus, which Mono's Dispose leaves
+            // alive; only the newest lives.
+            if (menu != null) {
+                foreach (ToolStripMenuItem i in menu.Items.OfType<ToolStripMenuItem>()) if (i.HasDropDownItems) i.DropDown.Dispose();
+                menu.Dispose();
+            }
+            var m = menu = new ContextMenuStrip();
             int row = RowAt(at.Y);
             var add = new ToolStripMenuItem("都市を足す");
             foreach (string[] c in Logic.Cities) {
