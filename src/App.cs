@@ -73,7 +73,7 @@ namespace SellaNor {
 
             TopMost = Opt("top") != "0";
             Opacity = Op();
-            Layout2();
+            Relayout();
             Rectangle wa = Screen.PrimaryScreen.WorkingArea;
             int x, y;
             // Saved x and y are used only when both parse; otherwise the panel goes to the
@@ -192,7 +192,7 @@ namespace SellaNor {
             return y >= Head && r < cities.Count ? r : -1;
         }
 
-        public void Layout2() {
+        public void Relayout() {
             // Height is the header, plus one row per city, plus 8 px padding, all scaled; width is
             // 360 at scale 1.
             Size = new Size((int)(360 * Scale), Head + RowH * cities.Count + (int)(8 * Scale));
@@ -282,7 +282,7 @@ namespace SellaNor {
                 string[] cc = c;
                 add.DropDownItems.Add(cc[0], null, delegate {
                     cities.Add(new City { Name = cc[0], Tz = cc[1] });
-                    Layout2(); FitScreen(); SaveConf();
+                    Relayout(); FitScreen(); SaveConf();
                 });
             }
             m.Items.Add(add);
@@ -295,7 +295,7 @@ namespace SellaNor {
                 if (row > 0) m.Items.Add("「" + c.Name + "」を上へ", null, delegate {
                     cities.RemoveAt(row); cities.Insert(row - 1, c); Invalidate(); SaveConf();
                 });
-                m.Items.Add("「" + c.Name + "」を消す", null, delegate { cities.Remove(c); Layout2(); SaveConf(); });
+                m.Items.Add("「" + c.Name + "」を消す", null, delegate { cities.Remove(c); Relayout(); SaveConf(); });
             }
             m.Items.Add(new ToolStripSeparator());
             m.Items.Add(Check("秒を出す", Sec, () => Toggle("sec")));
@@ -307,7 +307,7 @@ namespace SellaNor {
                     : vv == 1.3f ? "大" : vv == 1.7f ? "特大（サブモニター向け）" : "いちばん大きい",
                     Math.Abs(Scale - vv) < 0.01, delegate {
                         opt["scale"] = vv.ToString(CultureInfo.InvariantCulture);
-                        Layout2(); FitScreen(); SaveConf();
+                        Relayout(); FitScreen(); SaveConf();
                     }));
             }
             m.Items.Add(size);

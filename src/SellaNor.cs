@@ -257,7 +257,7 @@ namespace SellaNor
             t(wa.Contains(new Rectangle(a.Location, a.Size)), "はじめは画面の右下の中");
             int h0 = a.Height;
             a.cities.Add(new City { Name = "ニューヨーク", Tz = "Eastern Standard Time" });
-            a.Layout2();
+            a.Relayout();
             t(a.Height > h0, "都市を足すと窓が伸びる");
             // モニターの外へ置いて、画面の中へ戻るのを確かめる
             a.Location = new Point(wa.Right + 3000, 200);
@@ -274,7 +274,7 @@ namespace SellaNor
             a.FixedNow = new DateTime(2026, 10, 27, 6, 20, 0, DateTimeKind.Utc);   // 台北 14:20 / ニューヨーク 02:20
             // 上海・北京を 3 行目に足す
             a.cities.Insert(2, new City { Name = "上海・北京", Tz = "China Standard Time" });
-            a.Layout2();
+            a.Relayout();
             // Moved off-screen before capture; DrawToBitmap renders regardless of position.
             a.Location = new Point(-5000, -5000);
             a.Invalidate();
