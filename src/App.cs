@@ -278,10 +278,8 @@ namespace SellaNor {
             int row = RowAt(at.Y);
             var add = new ToolStripMenuItem("都市を足す");
             foreach (string[] c in Logic.Cities) {
-                // A per-iteration copy, so each menu handler captures its own city.
-                string[] cc = c;
-                add.DropDownItems.Add(cc[0], null, delegate {
-                    cities.Add(new City { Name = cc[0], Tz = cc[1] });
+                add.DropDownItems.Add(c[0], null, delegate {
+                    cities.Add(new City { Name = c[0], Tz = c[1] });
                     Relayout(); FitScreen(); SaveConf();
                 });
             }
@@ -302,22 +300,20 @@ namespace SellaNor {
             m.Items.Add(Check("午前・午後で出す", H12, () => Toggle("h12")));
             var size = new ToolStripMenuItem("大きさ");
             foreach (float v in new[] { 0.8f, 1f, 1.3f, 1.7f, 2.2f }) {
-                float vv = v;
-                size.DropDownItems.Add(Check(vv == 0.8f ? "小" : vv == 1f ? "ふつう"
-                    : vv == 1.3f ? "大" : vv == 1.7f ? "特大（サブモニター向け）" : "いちばん大きい",
-                    Math.Abs(Scale - vv) < 0.01, delegate {
-                        opt["scale"] = vv.ToString(CultureInfo.InvariantCulture);
+                size.DropDownItems.Add(Check(v == 0.8f ? "小" : v == 1f ? "ふつう"
+                    : v == 1.3f ? "大" : v == 1.7f ? "特大（サブモニター向け）" : "いちばん大きい",
+                    Math.Abs(Scale - v) < 0.01, delegate {
+                        opt["scale"] = v.ToString(CultureInfo.InvariantCulture);
                         Relayout(); FitScreen(); SaveConf();
                     }));
             }
             m.Items.Add(size);
             var op = new ToolStripMenuItem("透け具合");
             foreach (int v in new[] { 100, 92, 75, 55 }) {
-                int vv = v;
                 // The tick matches by rounding the current opacity to a percent, so a saved value
                 // outside the list shows no tick.
-                op.DropDownItems.Add(Check(vv + "%", (int)Math.Round(Op() * 100) == vv, delegate {
-                    opt["opacity"] = vv.ToString(); Opacity = Op(); SaveConf();
+                op.DropDownItems.Add(Check(v + "%", (int)Math.Round(Op() * 100) == v, delegate {
+                    opt["opacity"] = v.ToString(); Opacity = Op(); SaveConf();
                 }));
             }
             m.Items.Add(op);
