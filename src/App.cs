@@ -116,7 +116,7 @@ namespace SellaNor {
                 try {
                     // The copied time uses the real UTC now plus the shift, not FixedNow, so it
                     // matches the preview but ignores the self-test clock.
-                    System.Windows.Forms.Clipboard.SetText(Logic.CopyText(cities[r], DateTime.UtcNow.AddMinutes(shift)));
+                    Clipboard.SetText(Logic.CopyText(cities[r], DateTime.UtcNow.AddMinutes(shift)));
                     tray.ShowBalloonTip(1500, "ネコ世界時計", "コピーしました: " + Logic.CopyText(cities[r], DateTime.UtcNow.AddMinutes(shift)), ToolTipIcon.None);
                 } catch { }
             };
@@ -142,7 +142,7 @@ namespace SellaNor {
             };
             // The display change event arrives outside the UI thread, so FitScreen is marshalled
             // back with BeginInvoke.
-            Microsoft.Win32.SystemEvents.DisplaySettingsChanged += delegate { BeginInvoke(new Action(FitScreen)); };
+            SystemEvents.DisplaySettingsChanged += delegate { BeginInvoke(new Action(FitScreen)); };
             FormClosing += delegate { SaveConf(); tray.Visible = false; };
             Shown += delegate {
                 if (Opt("through") == "1") SetThrough(true);
